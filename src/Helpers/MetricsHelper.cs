@@ -1,0 +1,79 @@
+using System.Collections.Immutable;
+using Agent.Plugins.WinInfo.Extentions;
+using Agent.Plugins.WinInfo.Models;
+
+namespace Agent.Plugins.WinInfo.Helpers;
+
+public static class MetricsHelper
+{
+    /// <summary>
+    /// Lists the enabled categories in a fixed order, from cpu to process. A null ScrapeConfig
+    /// gives an empty list.
+    /// </summary>
+    public static IEnumerable<string> GetMetricCategories(TaskParameters config)
+    {
+        List<string> listMetricSourceCategories = new();
+
+        if (config.ScrapeConfig?.ScrapeCpu?.Enabled == true)
+            listMetricSourceCategories.Add("cpu");
+
+        if (config.ScrapeConfig?.ScrapeMemory?.Enabled == true)
+            listMetricSourceCategories.Add("memory");
+
+        if (config.ScrapeConfig?.ScrapeOsInfo?.Enabled == true)
+            listMetricSourceCategories.Add("os");
+
+        if (config.ScrapeConfig?.ScrapeNetwork?.Enabled == true)
+            listMetricSourceCategories.Add("network");
+
+        if (config.ScrapeConfig?.ScrapeLogicalDisk?.Enabled == true)
+            listMetricSourceCategories.Add("logicalDisk");
+
+        if (config.ScrapeConfig?.ScrapeDisk?.Enabled == true)
+            listMetricSourceCategories.Add("disk");
+
+        if (config.ScrapeConfig?.ScrapeServices?.Enabled == true)
+            listMetricSourceCategories.Add("service");
+
+        if (config.ScrapeConfig?.ScrapeProcesses?.Enabled == true)
+            listMetricSourceCategories.Add("process");
+
+        return listMetricSourceCategories;
+    }
+
+    /// <summary>
+    /// Copies each group's list into an object-typed dictionary, keeping the same keys.
+    /// </summary>
+    public static IDictionary<string, object> GetFormattedDictionary(
+        Dictionary<string, List<string>> metrics)
+    {
+        Dictionary<string, object> formattedMetrics = new();
+
+        // Add throws on a duplicate key, but a source dictionary cannot hold duplicate keys.
+        foreach (var group in metrics)
+            formattedMetrics.Add(group.Key, group.Value);
+
+        return formattedMetrics;
+    }
+
+    /// <summary>
+    /// Returns a token that fires on whichever comes first: the caller's token or the parsed
+    /// timeout.
+    /// </summary>
+    public static CancellationToken GetCancellationTokenWithScapeTimeout(string scrapeTimeoutRaw, CancellationToken token)
+    {
+        var scrapeTimeout = scrapeTimeoutRaw.ToTimeSpan();
+
+        // If the timeout text cannot be parsed, the caller's token is returned unchanged, so no
+        // time limit applies.
+        if (scrapeTimeout is null)
+            return token;
+
+        // The timer starts now. For example, with "10s" the token cancels ten seconds after this
+        // call.
+        var scrapeTimeoutCts = new CancellationTokenSource(scrapeTimeout.Value);
+
+        return CancellationTokenSource.CreateLinkedTokenSource(
+            token, scrapeTimeoutCts.Token).Token;
+    }
+}

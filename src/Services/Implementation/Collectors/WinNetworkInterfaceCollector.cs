@@ -1,0 +1,191 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Agent.Plugins.WinInfo.Models;
+using Agent.Plugins.WinInfo.Models.Configs;
+using Agent.Plugins.WinInfo.Parsers;
+using Agent.Plugins.WinInfo.ServiceOptions;
+using Microsoft.Extensions.Logging;
+using Monq.Core.Plugins.Abstractions;
+using WmiLight;
+
+namespace Agent.Plugins.WinInfo.Services.Implementation.Collectors;
+
+/// <summary>
+/// Сборщик сетевых интерфейсов. 
+/// </summary>
+internal sealed class WinNetworkInterfaceCollector : SystemMetricCollectorBase
+{
+    /// <summary>
+    /// The formatted performance class returns one row per adapter. Name is required by the filter
+    /// and the "nic" label below.
+    /// </summary>
+    private const string NetworkSelectQuery =
+        "SELECT \n" +
+        "    Name, \n" +
+        "    PacketsReceivedErrors, \n" +
+        "    PacketsReceivedPerSec, \n" +
+        "    PacketsOutboundErrors,\n" +
+        "    PacketsSentPerSec, \n" +
+        "    BytesTotalPerSec, \n" +
+        "    CurrentBandwidth\n" +
+        "FROM Win32_PerfFormattedData_Tcpip_NetworkInterface";
+    
+    private readonly IWmiProvider _wmiProvider;
+    
+    public WinNetworkInterfaceCollector(ILogger<WinNetworkInterfaceCollector> logger, IWmiProvider wmiProvider)
+        : base(logger, "network")
+    {
+        _wmiProvider = wmiProvider;
+    }
+
+    /// <summary>
+    /// Emits per-adapter traffic, error and bandwidth metrics for adapters that pass the name
+    /// filters. An empty dictionary is returned when network scraping is not configured.
+    /// </summary>
+    protected override IDictionary<string, IList<MetricItem>> GetMetricsCore(WmiConnection connection, MetricCollectorOptions options)
+    {
+        Dictionary<string, IList<MetricItem>> metric = new();
+
+        Logger.LogDebug("Start retrieve {Category} metrics", Category);
+        
+        var networkConfig = options.ScrapeConfig?.ScrapeNetwork;
+        if (networkConfig == null)
+            return metric;
+        
+        Logger.LogDebug("Config: {Config}", JsonSerializer.Serialize(networkConfig, options: null));
+
+        // The raw query result is parsed before logging, so the debug output shows the parsed
+        // items rather than the WMI rows.
+        var queryResult = _wmiProvider.GetQueryResult(NetworkSelectQuery, connection);
+        var windowsNetworkInfoList = WinNetworkParser.Parse(queryResult);
+        
+        Logger.LogDebug(
+            "Raw result for {Category} metrics: {Raw}",
+            Category,
+            JsonSerializer.Serialize(windowsNetworkInfoList, options: null));
+        
+        Logger.LogDebug("Parsing result for {Category} metrics", Category);
+
+        foreach (var windowsNetworkInfo in windowsNetworkInfoList)
+        {
+            if (options.CancellationToken.IsCancellationRequested)
+                break;
+            
+            // An adapter is kept only when NameMatchRegex is set and matches. An empty or
+            // whitespace pattern therefore drops every adapter, not all of them kept.
+            var isNameMatch = 
+                !String.IsNullOrWhiteSpace(networkConfig.NameMatchRegex) && 
+                Regex.IsMatch(windowsNetworkInfo.Name, networkConfig.NameMatchRegex);
+            
+            // The exclusion pattern takes priority: an adapter that matches both patterns is
+            // skipped.
+            var isNameMismatch = 
+                !String.IsNullOrWhiteSpace(networkConfig.NameMismatchRegex) && 
+                Regex.IsMatch(windowsNetworkInfo.Name, networkConfig.NameMismatchRegex);
+            
+            // Patterns are evaluated on every adapter in every collection run, and an invalid
+            // pattern throws here.
+            if (!isNameMatch || isNameMismatch)
+                continue;
+            
+            // Each adapter gets its own label set, so its samples are told apart only by the "nic"
+            // value.
+            Dictionary<string, string> labels = new()
+            {
+                { "nic", windowsNetworkInfo.Name }
+            };
+            
+            // Every field is checked separately; an adapter missing a counter produces no sample
+            // for that metric while the others are still emitted.
+            if (windowsNetworkInfo.PacketsReceivedErrors != null)
+            {
+                if (!metric.ContainsKey("windows_net_packets_received_errors_total"))
+                    metric.Add("windows_net_packets_received_errors_total", new List<MetricItem>());
+
+                // The value is passed through as reported by the formatted counter, with no
+                // scaling.
+                metric["windows_net_packets_received_errors_total"].Add(
+                    new MetricItem
+                    {
+                        Labels = labels, 
+                        Value = windowsNetworkInfo.PacketsReceivedErrors.Value,
+                        DateTimeUnixMilliseconds = options.DateTimeUnixMilliseconds
+                    });
+            }
+            
+            if (windowsNetworkInfo.PacketsReceivedPerSec != null)
+            {
+                if (!metric.ContainsKey("windows_net_packets_received"))
+                    metric.Add("windows_net_packets_received", new List<MetricItem>());
+
+                metric["windows_net_packets_received"].Add(
+                    new MetricItem
+                    {
+                        Labels = labels, 
+                        Value = windowsNetworkInfo.PacketsReceivedPerSec.Value,
+                        DateTimeUnixMilliseconds = options.DateTimeUnixMilliseconds
+                    });
+            }
+            
+            if (windowsNetworkInfo.PacketsOutboundErrors != null)
+            {
+                if (!metric.ContainsKey("windows_net_packets_outbound_errors_total"))
+                    metric.Add("windows_net_packets_outbound_errors_total", new List<MetricItem>());
+
+                metric["windows_net_packets_outbound_errors_total"].Add(
+                    new MetricItem
+                    {
+                        Labels = labels, 
+                        Value = windowsNetworkInfo.PacketsOutboundErrors.Value,
+                        DateTimeUnixMilliseconds = options.DateTimeUnixMilliseconds
+                    });
+            }
+            
+            if (windowsNetworkInfo.PacketsSentPerSec != null)
+            {
+                if (!metric.ContainsKey("windows_net_packets_sent"))
+                    metric.Add("windows_net_packets_sent", new List<MetricItem>());
+
+                metric["windows_net_packets_sent"].Add(
+                    new MetricItem
+                    {
+                        Labels = labels, 
+                        Value = windowsNetworkInfo.PacketsSentPerSec.Value,
+                        DateTimeUnixMilliseconds = options.DateTimeUnixMilliseconds
+                    });
+            }
+            
+            if (windowsNetworkInfo.BytesTotalPerSec != null)
+            {
+                if (!metric.ContainsKey("windows_net_bytes"))
+                    metric.Add("windows_net_bytes", new List<MetricItem>());
+
+                metric["windows_net_bytes"].Add(
+                    new MetricItem
+                    {
+                        Labels = labels,
+                        Value = windowsNetworkInfo.BytesTotalPerSec.Value,
+                        DateTimeUnixMilliseconds = options.DateTimeUnixMilliseconds
+                    });
+            }
+            
+            if (windowsNetworkInfo.CurrentBandwidth != null)
+            {
+                if (!metric.ContainsKey("windows_net_current_bandwidth_bytes"))
+                    metric.Add("windows_net_current_bandwidth_bytes", new List<MetricItem>());
+
+                // CurrentBandwidth is in bits per second; dividing by 8 gives bytes, for example
+                // 1,000,000,000 / 8 = 125,000,000.
+                metric["windows_net_current_bandwidth_bytes"].Add(
+                    new MetricItem
+                    {
+                        Labels = labels, 
+                        Value = windowsNetworkInfo.CurrentBandwidth.Value / 8d,
+                        DateTimeUnixMilliseconds = options.DateTimeUnixMilliseconds
+                    });
+            }
+        }
+        
+        return metric;
+    }
+}
