@@ -2,7 +2,6 @@ using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Models.Configs;
 using Agent.Plugins.WinInfo.Parsers;
 using Agent.Plugins.WinInfo.ServiceOptions;
-using Agent.Plugins.WinInfo.Services.Abstraction;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
 using WmiLight;

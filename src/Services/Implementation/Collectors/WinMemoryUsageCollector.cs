@@ -3,7 +3,6 @@ using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Parsers;
 using Agent.Plugins.WinInfo.ServiceOptions;
 using Microsoft.Extensions.Logging;
-using Monq.Core.Plugins.Abstractions;
 using WmiLight;
 
 namespace Agent.Plugins.WinInfo.Services.Implementation.Collectors;

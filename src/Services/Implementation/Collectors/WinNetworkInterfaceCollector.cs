@@ -5,7 +5,6 @@ using Agent.Plugins.WinInfo.Models.Configs;
 using Agent.Plugins.WinInfo.Parsers;
 using Agent.Plugins.WinInfo.ServiceOptions;
 using Microsoft.Extensions.Logging;
-using Monq.Core.Plugins.Abstractions;
 using WmiLight;
 
 namespace Agent.Plugins.WinInfo.Services.Implementation.Collectors;

@@ -4,7 +4,6 @@ using Agent.Plugins.WinInfo.Parsers;
 using Microsoft.Extensions.Logging;
 using WmiLight;
 using Agent.Plugins.WinInfo.ServiceOptions;
-using Monq.Core.Plugins.Abstractions;
 
 namespace Agent.Plugins.WinInfo.Services.Implementation.Collectors;
 
