@@ -30,7 +30,8 @@ public class MetricsService : IMetricsService
         var options = new MetricCollectorOptions
         {
             DnsHostName = _hostNameProvider.Get(connection),
-            ScrapeConfig = new ScrapeConfigWithCategories()
+            ScrapeConfig = new ScrapeConfigWithCategories(),
+            CancellationToken = taskParameters.CancellationToken
         };
 
         // The default set leaves out services and processes, which run only when configured
