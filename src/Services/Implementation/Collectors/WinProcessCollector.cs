@@ -188,7 +188,7 @@ FROM Win32_Process";
                     var cpuTimeMetricItem = new MetricItem
                     {
                         Labels = new Dictionary<string, string> { ["name"] = perfProcessInfo.Name },
-                        Value = Convert.ToDouble(perfProcessInfo.PercentProcessorTime / 100),
+                        Value = Convert.ToDouble(perfProcessInfo.PercentProcessorTime) / 100,
                         DateTimeUnixMilliseconds = options.DateTimeUnixMilliseconds
                     };
 
