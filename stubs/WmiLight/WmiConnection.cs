@@ -40,8 +40,9 @@ public sealed class WmiConnection : IDisposable
         var host = match.Groups["host"].Value;
         _namespace = match.Groups["namespace"].Value;
 
-        var repository = Environment.GetEnvironmentVariable("WMI_REPOSITORY")
-            ?? throw new InvalidOperationException("WMI_REPOSITORY is not set: no machine can be reached.");
+        var repository = Environment.GetEnvironmentVariable("WMI_REPOSITORY");
+        if (string.IsNullOrEmpty(repository))
+            throw new InvalidOperationException("WMI_REPOSITORY is not set: no machine can be reached.");
         var file = Path.Combine(repository, host + ".json");
         if (!File.Exists(file))
             throw new InvalidOperationException($"The RPC server is unavailable: host '{host}' has no file {file}.");
