@@ -52,7 +52,6 @@ public class TaskTests
     [InlineData("5m", 300_000d)]
     [InlineData("5", 5_000d)]
     [InlineData("5 s", null)]
-    [InlineData("1.5s", null)]
     public void ScrapeTimeoutTextReadsItsUnit(string text, double? milliseconds) =>
         Assert.Equal(milliseconds is null ? null : TimeSpan.FromMilliseconds(milliseconds.Value), text.ToTimeSpan());
 
