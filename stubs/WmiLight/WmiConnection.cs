@@ -66,16 +66,18 @@ public sealed class WmiConnection : IDisposable
             ?? throw new InvalidOperationException($"Invalid class: {query.Groups["class"].Value}");
 
         var selected = query.Groups["properties"].Value.Split(',', StringSplitOptions.TrimEntries);
+        var selectAll = selected.Contains("*");
+        var filterProperty = query.Groups["property"].Value;
         var filter = query.Groups["property"].Success ? LikeToRegex(query.Groups["pattern"].Value) : null;
 
         var result = new List<WmiObject>();
         foreach (var instance in wmiClass.Value.EnumerateArray())
         {
             var properties = instance.EnumerateObject()
-                .Where(p => selected.Contains("*") || selected.Contains(p.Name, StringComparer.OrdinalIgnoreCase))
+                .Where(p => selectAll || selected.Contains(p.Name, StringComparer.OrdinalIgnoreCase))
                 .ToDictionary(p => p.Name, p => p.Value, StringComparer.OrdinalIgnoreCase);
 
-            if (filter != null && !(Find(instance, query.Groups["property"].Value)?.Value is { ValueKind: JsonValueKind.String } value
+            if (filter != null && !(Find(instance, filterProperty)?.Value is { ValueKind: JsonValueKind.String } value
                                     && filter.IsMatch(value.GetString()!)))
                 continue;
 

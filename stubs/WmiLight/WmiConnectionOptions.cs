@@ -2,7 +2,7 @@
 namespace WmiLight;
 
 /// <summary>
-/// Options of a WMI connection; kept, not acted on, since the stand-in does not sign in.
+/// Options of a WMI connection; accepted, not acted on, since the stand-in does not sign in.
 /// </summary>
 public class WmiConnectionOptions
 {
