@@ -56,13 +56,19 @@ public class CategoryTests
         Assert.Equal(6, lines.Count);
         Assert.All(lines, line => Assert.Contains("nic=\"Ethernet 1\"", line));
         Assert.Contains("""windows_net_current_bandwidth_bytes{nic="Ethernet 1", instance="HOST1"} 125000000""", lines);
+
+        // No include pattern sets no filter: only the exclude pattern drops an adapter.
+        lines = await PluginRun.Local(
+            """{"scrapeConfig": {"scrapeNetwork": {"nicIncludeRegex": null, "nicExcludeRegex": "2$"}}}""");
+        Assert.Equal(12, lines.Count);
+        Assert.Contains(lines, line => line.Contains("nic=\"Wi-Fi\""));
     }
 
     [Fact]
     public async Task DiskReportsInfoAndOneHotStatusForFilteredDrives()
     {
         var lines = await PluginRun.Local(
-            """{"scrapeConfig": {"scrapeDisk": {"nameIncludeRegex": "PHYSICAL", "nameExcludeRegex": "1$"}}}""");
+            """{"scrapeConfig": {"scrapeDisk": {"nameIncludeRegex": "", "nameExcludeRegex": "1$"}}}""");
 
         Assert.Equal(
         [
@@ -79,7 +85,7 @@ public class CategoryTests
     public async Task LogicalDiskJoinsVolumesWithTheirPerfRowsByName()
     {
         var lines = await PluginRun.Local(
-            """{"scrapeConfig": {"scrapeLogicalDisk": {"nameIncludeRegex": "^[CD]:", "typeExcludeRegex": "FAT"}}}""");
+            """{"scrapeConfig": {"scrapeLogicalDisk": {"nameIncludeRegex": "^[CD]:", "typeIncludeRegex": "", "typeExcludeRegex": "FAT"}}}""");
 
         Assert.Equal(
         [
@@ -97,7 +103,7 @@ public class CategoryTests
     [Fact]
     public async Task ServiceReportsEscapedInfoAndOneHotStateAndStartMode()
     {
-        var lines = await PluginRun.Local("""{"scrapeConfig": {"scrapeServices": {"nameExcludeRegex": "Spooler"}}}""");
+        var lines = await PluginRun.Local("""{"scrapeConfig": {"scrapeServices": {"nameIncludeRegex": " ", "nameExcludeRegex": "Spooler"}}}""");
 
         Assert.Equal(1 + 8 + 5, lines.Count);
         Assert.Equal("""windows_service_info{pid="1432", user="NT AUTHORITY\\LocalService", dispname="Windows \"Update\"", name="wuauserv", instance="HOST1"} 1""", lines[0]);

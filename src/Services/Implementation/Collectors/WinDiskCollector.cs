@@ -60,10 +60,9 @@ FROM Win32_DiskDrive";
                 break;
             }
 
-            // An empty or blank match pattern matches nothing, so the name match pattern must be
-            // set for any disk to be reported. A disk is kept only if it matches that pattern and
-            // does not match the exclude pattern.
-            var matchName = !string.IsNullOrWhiteSpace(config.NameMatchRegex) && Regex.IsMatch(diskInfo.Name, config.NameMatchRegex);
+            // An empty or blank match pattern matches every disk. A disk is kept only if it matches
+            // that pattern and does not match the exclude pattern.
+            var matchName = string.IsNullOrWhiteSpace(config.NameMatchRegex) || Regex.IsMatch(diskInfo.Name, config.NameMatchRegex);
             var mismatchName = !string.IsNullOrWhiteSpace(config.NameMismatchRegex) && Regex.IsMatch(diskInfo.Name, config.NameMismatchRegex);
 
             if (matchName && !mismatchName)

@@ -78,11 +78,11 @@ FROM Win32_LogicalDisk";
             }
 
             // Volumes need both a name match and a file-system type match, and must hit neither
-            // exclude pattern. A blank include pattern therefore excludes every volume.
-            var matchName = !string.IsNullOrWhiteSpace(config.NameMatchRegex) && Regex.IsMatch(diskInfo.Name, config.NameMatchRegex);
+            // exclude pattern. A blank include pattern matches every volume.
+            var matchName = string.IsNullOrWhiteSpace(config.NameMatchRegex) || Regex.IsMatch(diskInfo.Name, config.NameMatchRegex);
             var mismatchName = !string.IsNullOrWhiteSpace(config.NameMismatchRegex) && Regex.IsMatch(diskInfo.Name, config.NameMismatchRegex);
 
-            var matchType = !string.IsNullOrWhiteSpace(config.TypeMatchRegex) && Regex.IsMatch(diskInfo.FileSystem, config.TypeMatchRegex);
+            var matchType = string.IsNullOrWhiteSpace(config.TypeMatchRegex) || Regex.IsMatch(diskInfo.FileSystem, config.TypeMatchRegex);
             var mismatchType = !string.IsNullOrWhiteSpace(config.TypeMismatchRegex) && Regex.IsMatch(diskInfo.FileSystem, config.TypeMismatchRegex);
 
             if (matchName && !mismatchName && matchType && !mismatchType)

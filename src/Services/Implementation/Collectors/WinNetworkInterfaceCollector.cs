@@ -70,10 +70,10 @@ internal sealed class WinNetworkInterfaceCollector : SystemMetricCollectorBase
             if (options.CancellationToken.IsCancellationRequested)
                 break;
             
-            // An adapter is kept only when NameMatchRegex is set and matches. An empty or
-            // whitespace pattern therefore drops every adapter, not all of them kept.
+            // An adapter is kept when NameMatchRegex matches. An empty or whitespace pattern sets
+            // no filter, so every adapter is kept.
             var isNameMatch = 
-                !String.IsNullOrWhiteSpace(networkConfig.NameMatchRegex) && 
+                String.IsNullOrWhiteSpace(networkConfig.NameMatchRegex) || 
                 Regex.IsMatch(windowsNetworkInfo.Name, networkConfig.NameMatchRegex);
             
             // The exclusion pattern takes priority: an adapter that matches both patterns is

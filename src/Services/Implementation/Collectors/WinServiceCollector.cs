@@ -83,9 +83,8 @@ FROM Win32_Service";
                 break;
             }
 
-            // An empty match regex selects no services at all; an empty mismatch regex excludes
-            // none.
-            var nameMatch = !string.IsNullOrWhiteSpace(servicesConfig.NameMatchRegex) && Regex.IsMatch(serviceInfo.Name, servicesConfig.NameMatchRegex);
+            // An empty match regex selects every service; an empty mismatch regex excludes none.
+            var nameMatch = string.IsNullOrWhiteSpace(servicesConfig.NameMatchRegex) || Regex.IsMatch(serviceInfo.Name, servicesConfig.NameMatchRegex);
             var nameMismatch = !string.IsNullOrWhiteSpace(servicesConfig.NameMismatchRegex) && Regex.IsMatch(serviceInfo.Name, servicesConfig.NameMismatchRegex);
 
             if (nameMatch && !nameMismatch)
