@@ -122,6 +122,7 @@ public class CategoryTests
         Assert.Equal(
         [
             """proc_state{name="app.exe", state="Running", instance="HOST1"} 3""",
+            """proc_state{name="app.exe", state="Suspended", instance="HOST1"} 5""",
             """proc_num{name="app.exe", instance="HOST1"} 2""",
             """proc_cpu_seconds_total{name="app", instance="HOST1"} 1.5""",
             """proc_memory_bytes{name="app", instance="HOST1"} 100""",

@@ -108,6 +108,7 @@ FROM Win32_Process";
 
             Logger.LogDebug("Parsing result for {Category} metrics", Category);
 
+            var countedNames = new HashSet<string?>();
             foreach (var processInfo in processInfos)
             {
                 // Cancellation stops this entry's loop only; the perf loop and later entries still
@@ -149,12 +150,17 @@ FROM Win32_Process";
 
                     metricsMap["proc_state"].Add(stateMetricItem);
 
-                    // The value is the count of every instance the LIKE query returned, not only
-                    // those matching the regex, and one such item is added per matching process.
+                    // The value counts the instances of this name whose command line matches the
+                    // regex, and one such item is added per name.
+                    if (!countedNames.Add(processInfo.Name))
+                    {
+                        continue;
+                    }
+
                     var totalCountMetricItem = new MetricItem
                     {
                         Labels = new Dictionary<string, string> { ["name"] = processInfo.Name },
-                        Value = processInfos.Count(),
+                        Value = processInfos.Count(p => p.Name == processInfo.Name && !string.IsNullOrEmpty(p.CommandLine) && Regex.IsMatch(p.CommandLine, config.CommandLineMatchRegex)),
                         DateTimeUnixMilliseconds = options.DateTimeUnixMilliseconds
                     };
 
