@@ -39,9 +39,10 @@ public sealed class PluginTaskStrategyLocalWinInfo : IPluginTaskStrategy
         _taskParametersValidation.ValidateConvertaionToTaskParameters(taskParameters, variables);
         taskParameters.SyncUuid = Guid.NewGuid();
         
-        // The returned token is stored on the parameters so collectors see both the caller's
-        // cancellation and the scrape timeout.
-        var ct = MetricsHelper.GetCancellationTokenWithScapeTimeout(taskParameters.ScrapeTimeout, cancellationToken);
+        // The returned source's token is stored on the parameters so collectors see both the
+        // caller's cancellation and the scrape timeout; the source is disposed when Run returns.
+        using var scrapeTimeoutCts = MetricsHelper.GetCancellationTokenWithScapeTimeout(taskParameters.ScrapeTimeout, cancellationToken);
+        var ct = scrapeTimeoutCts.Token;
         taskParameters.CancellationToken = ct;
         _logger.LogDebug("Create connection.");
         

@@ -42,7 +42,8 @@ public sealed class PluginTaskStrategyRemoteWinInfo : IPluginTaskStrategy
 
         // Created before connecting, so the scrape timeout also bounds the rest of the run through
         // the parameters.
-        var ct = MetricsHelper.GetCancellationTokenWithScapeTimeout(taskParameters.ScrapeTimeout, cancellationToken);
+        using var scrapeTimeoutCts = MetricsHelper.GetCancellationTokenWithScapeTimeout(taskParameters.ScrapeTimeout, cancellationToken);
+        var ct = scrapeTimeoutCts.Token;
         taskParameters.CancellationToken = ct;
         _logger.LogDebug("Create connection.");
 

@@ -57,23 +57,26 @@ public static class MetricsHelper
     }
 
     /// <summary>
-    /// Returns a token that fires on whichever comes first: the caller's token or the parsed
-    /// timeout.
+    /// Returns a source whose token fires on whichever comes first: the caller's token or the
+    /// parsed timeout. The caller disposes it, which stops the timer and unlinks the caller's token.
     /// </summary>
-    public static CancellationToken GetCancellationTokenWithScapeTimeout(string scrapeTimeoutRaw, CancellationToken token)
+    public static CancellationTokenSource GetCancellationTokenWithScapeTimeout(string scrapeTimeoutRaw, CancellationToken token)
     {
         var scrapeTimeout = scrapeTimeoutRaw.ToTimeSpan();
+        var scrapeTimeoutCts = CancellationTokenSource.CreateLinkedTokenSource(token);
 
-        // If the timeout text cannot be parsed, the caller's token is returned unchanged, so no
+        // If the timeout text cannot be parsed, the source follows the caller's token alone, so no
         // time limit applies.
         if (scrapeTimeout is null)
-            return token;
+            return scrapeTimeoutCts;
 
         // The timer starts now. For example, with "10s" the token cancels ten seconds after this
-        // call.
-        var scrapeTimeoutCts = new CancellationTokenSource(scrapeTimeout.Value);
+        // call; a zero timeout cancels it at once, as a source made with that delay would be.
+        if (scrapeTimeout.Value == TimeSpan.Zero)
+            scrapeTimeoutCts.Cancel();
+        else
+            scrapeTimeoutCts.CancelAfter(scrapeTimeout.Value);
 
-        return CancellationTokenSource.CreateLinkedTokenSource(
-            token, scrapeTimeoutCts.Token).Token;
+        return scrapeTimeoutCts;
     }
 }
