@@ -108,7 +108,7 @@ FROM Win32_Process";
 
             Logger.LogDebug("Parsing result for {Category} metrics", Category);
 
-            var countedNames = new HashSet<string?>();
+            var totalCountMetricItems = new Dictionary<string, MetricItem>();
             foreach (var processInfo in processInfos)
             {
                 // Cancellation stops this entry's loop only; the perf loop and later entries still
@@ -150,19 +150,21 @@ FROM Win32_Process";
 
                     metricsMap["proc_state"].Add(stateMetricItem);
 
-                    // The value counts the instances of this name whose command line matches the
-                    // regex, and one such item is added per name.
-                    if (!countedNames.Add(processInfo.Name))
+                    // One item per name counts the instances whose command line matches the regex:
+                    // a later match of the same name adds one to it.
+                    if (totalCountMetricItems.TryGetValue(processInfo.Name ?? string.Empty, out var countedMetricItem))
                     {
+                        countedMetricItem.Value++;
                         continue;
                     }
 
                     var totalCountMetricItem = new MetricItem
                     {
                         Labels = new Dictionary<string, string> { ["name"] = processInfo.Name },
-                        Value = processInfos.Count(p => p.Name == processInfo.Name && !string.IsNullOrEmpty(p.CommandLine) && Regex.IsMatch(p.CommandLine, config.CommandLineMatchRegex)),
+                        Value = 1,
                         DateTimeUnixMilliseconds = options.DateTimeUnixMilliseconds
                     };
+                    totalCountMetricItems.Add(processInfo.Name ?? string.Empty, totalCountMetricItem);
 
                     foreach (KeyValuePair<string, string> label in defaultLabels)
                     {
