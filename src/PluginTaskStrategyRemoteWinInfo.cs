@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Agent.Plugins.WinInfo.Helpers;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Models.Configs;
@@ -35,7 +34,6 @@ public sealed class PluginTaskStrategyRemoteWinInfo : IPluginTaskStrategy
         IEnumerable<string> securedVariables,
         CancellationToken cancellationToken)
     {
-        var stopWatch = Stopwatch.StartNew();
         var taskParameters = variables.ToObject<TaskParameters>();
         _taskParametersValidation.ValidateConvertaionToTaskParameters(taskParameters, variables);
         taskParameters.SyncUuid = Guid.NewGuid();

@@ -49,7 +49,7 @@ public class TaskParametersValidationService : ITaskParametersValidationService
     public void ValidateConvertaionToTaskParameters(Models.TaskParameters taskParameters,
     IDictionary<string, object> variables)
     {
-        var objectVars = variables.ToObject<Models.TaskParameters>(false);
+        variables.ToObject<Models.TaskParameters>(false);
     }
 
     /// <summary>

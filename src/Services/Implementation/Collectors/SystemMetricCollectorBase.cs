@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.ServiceOptions;
 using Microsoft.Extensions.Logging;
@@ -32,8 +31,6 @@ internal abstract class SystemMetricCollectorBase : ISystemMetricCollector
 	/// </summary>
 	public IDictionary<string, IList<MetricItem>> GetMetrics(WmiConnection connection, MetricCollectorOptions options)
 	{
-		// The stopwatch is started but never read.
-		var sw = Stopwatch.StartNew();
 		try
 		{
 			// Any exception from the query or the enrichment is logged as a warning and becomes an

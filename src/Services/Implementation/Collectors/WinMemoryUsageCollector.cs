@@ -57,7 +57,7 @@ internal sealed class WinMemoryUsageCollector : SystemMetricCollectorBase
         if (memoryConfig == null)
             return metric;
         
-        Logger.LogDebug("Config: {Config}", JsonSerializer.Serialize(memoryConfig, options: null));
+        Logger.LogDebug("Config: {Config}", JsonSerializer.Serialize(memoryConfig));
         
         // The three queries run one after another on the same connection. A failure in any of them
         // ends the collection before anything is emitted.
@@ -77,7 +77,7 @@ internal sealed class WinMemoryUsageCollector : SystemMetricCollectorBase
         Logger.LogDebug(
             "Raw result for {Category} metrics: {Raw}",
             Category,
-            JsonSerializer.Serialize(wmiResult, options: null));
+            JsonSerializer.Serialize(wmiResult));
         
         // A single label set is built once and shared by every sample from this collector. Empty
         // component values add no label at all.

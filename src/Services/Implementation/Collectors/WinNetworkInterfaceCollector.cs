@@ -51,7 +51,7 @@ internal sealed class WinNetworkInterfaceCollector : SystemMetricCollectorBase
         if (networkConfig == null)
             return metric;
         
-        Logger.LogDebug("Config: {Config}", JsonSerializer.Serialize(networkConfig, options: null));
+        Logger.LogDebug("Config: {Config}", JsonSerializer.Serialize(networkConfig));
 
         // The raw query result is parsed before logging, so the debug output shows the parsed
         // items rather than the WMI rows.
@@ -61,7 +61,7 @@ internal sealed class WinNetworkInterfaceCollector : SystemMetricCollectorBase
         Logger.LogDebug(
             "Raw result for {Category} metrics: {Raw}",
             Category,
-            JsonSerializer.Serialize(windowsNetworkInfoList, options: null));
+            JsonSerializer.Serialize(windowsNetworkInfoList));
         
         Logger.LogDebug("Parsing result for {Category} metrics", Category);
 

@@ -44,19 +44,19 @@ internal sealed class WinOsInfoCollector : SystemMetricCollectorBase
         if (osConfig == null)
             return metric;
         
-        Logger.LogDebug("Config: {Config}", JsonSerializer.Serialize(osConfig, options: null));
+        Logger.LogDebug("Config: {Config}", JsonSerializer.Serialize(osConfig));
         
         // os system parse
         var osResults = _wmiProvider.GetQueryResult(OperatingSystemQuery, connection);
         // First() throws if the query returns no rows, which ends the collection with no sample.
         var windowsOsInformation = WinOsParser.Parse(osResults.First());
-        Logger.LogDebug("Raw result for {Category} metrics in Win32_OperatingSystem: {Raw}", Category, JsonSerializer.Serialize(windowsOsInformation, options: null));
+        Logger.LogDebug("Raw result for {Category} metrics in Win32_OperatingSystem: {Raw}", Category, JsonSerializer.Serialize(windowsOsInformation));
 
         // computer system parse
         var computerResults = _wmiProvider.GetQueryResult(ComputerSystemSelectQuery, connection);
         // As above, at least one Win32_ComputerSystem row is required; any extra rows are ignored.
         var windowsComputerSystem = WinOsParser.Parse(computerResults.First());
-        Logger.LogDebug("Raw result for {Category} metrics in Win32_ComputerSystem: {Raw}", Category, JsonSerializer.Serialize(windowsComputerSystem, options: null));
+        Logger.LogDebug("Raw result for {Category} metrics in Win32_ComputerSystem: {Raw}", Category, JsonSerializer.Serialize(windowsComputerSystem));
         
         Logger.LogDebug("Parsing result for {Category} metrics", Category);
 

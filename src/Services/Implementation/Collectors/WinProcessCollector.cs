@@ -131,7 +131,7 @@ FROM Win32_Process";
 
                     // ExecutionState values outside 0..5 keep the numeric value but get no "state"
                     // label.
-                    if (_statuses.TryGetValue((int)processInfo.ExecutionState, out var status))
+                    if (_statuses.TryGetValue(processInfo.ExecutionState, out var status))
                     {
                         stateMetricItem.Labels.Add("state", status);
                     }
