@@ -39,7 +39,7 @@ public sealed class PluginTaskStrategyLocalWinInfo : IPluginTaskStrategy
         
         // The returned source's token is stored on the parameters so collectors see both the
         // caller's cancellation and the scrape timeout; the source is disposed when Run returns.
-        using var scrapeTimeoutCts = MetricsHelper.GetCancellationTokenWithScapeTimeout(taskParameters.ScrapeTimeout, cancellationToken);
+        using var scrapeTimeoutCts = MetricsHelper.GetCancellationTokenSourceWithScrapeTimeout(taskParameters.ScrapeTimeout, cancellationToken);
         var ct = scrapeTimeoutCts.Token;
         taskParameters.CancellationToken = ct;
         _logger.LogDebug("Create connection.");

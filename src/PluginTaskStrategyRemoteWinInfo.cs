@@ -40,7 +40,7 @@ public sealed class PluginTaskStrategyRemoteWinInfo : IPluginTaskStrategy
 
         // Created before connecting, so the scrape timeout also bounds the rest of the run through
         // the parameters.
-        using var scrapeTimeoutCts = MetricsHelper.GetCancellationTokenWithScapeTimeout(taskParameters.ScrapeTimeout, cancellationToken);
+        using var scrapeTimeoutCts = MetricsHelper.GetCancellationTokenSourceWithScrapeTimeout(taskParameters.ScrapeTimeout, cancellationToken);
         var ct = scrapeTimeoutCts.Token;
         taskParameters.CancellationToken = ct;
         _logger.LogDebug("Create connection.");

@@ -126,11 +126,7 @@ namespace Agent.Plugins.WinInfo.Configuration
                     public const string ReadBytesTotal = "proc_read_bytes_total";
                     public const string WriteBytesTotal = "proc_write_bytes_total";
                     public const string FilesCount = "proc_open_filedesc";
-                    /// <summary>
-                    /// Despite the "uptime" name, the constant is called StartUnixDateTime, so the
-                    /// value emitted under it is a start time rather than an elapsed duration.
-                    /// </summary>
-                    public const string StartUnixDateTime = "proc_uptime";
+                    public const string Uptime = "proc_uptime";
                 }
 
                 public static class ServiceMetrics

@@ -60,7 +60,7 @@ public static class MetricsHelper
     /// Returns a source whose token fires on whichever comes first: the caller's token or the
     /// parsed timeout. The caller disposes it, which stops the timer and unlinks the caller's token.
     /// </summary>
-    public static CancellationTokenSource GetCancellationTokenWithScapeTimeout(string scrapeTimeoutRaw, CancellationToken token)
+    public static CancellationTokenSource GetCancellationTokenSourceWithScrapeTimeout(string scrapeTimeoutRaw, CancellationToken token)
     {
         var scrapeTimeout = scrapeTimeoutRaw.ToTimeSpan();
         var scrapeTimeoutCts = CancellationTokenSource.CreateLinkedTokenSource(token);

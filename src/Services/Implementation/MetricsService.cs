@@ -60,41 +60,41 @@ public class MetricsService : IMetricsService
     {
         var metricStrings = new List<string>();
 
-        foreach (var metricItem in metrics)
+        foreach (var group in metrics)
         {
-            foreach (var metric in metricItem.Value)
+            foreach (var metric in group.Value)
             {
-                var bt = new StringBuilder();
-                bt.Append($"{metricItem.Key}");
-                bt.Append("{");
+                var sb = new StringBuilder();
+                sb.Append(group.Key);
+                sb.Append("{");
 
                 // Order is collector labels, then task labels, then configItemId. Duplicate keys
                 // are written twice, not merged.
-                foreach (var key in metric.Labels)
+                foreach (var label in metric.Labels)
                 {
-                    bt.Append($"{key.Key}=\"{key.Value}\"");
-                    bt.Append(", ");
+                    sb.Append($"{label.Key}=\"{label.Value}\"");
+                    sb.Append(", ");
                 }
 
                 foreach (var label in taskParameters.Labels)
                 {
-                    bt.Append($"{label.Key}=\"{label.Value}\"");
-                    bt.Append(", ");
+                    sb.Append($"{label.Key}=\"{label.Value}\"");
+                    sb.Append(", ");
                 }
 
                 if (taskParameters.ConfigItemId.HasValue)
                 {
-                    bt.Append($"{"configItemId"}=\"{taskParameters.ConfigItemId}\"");
-                    bt.Append(", ");
+                    sb.Append($"{"configItemId"}=\"{taskParameters.ConfigItemId}\"");
+                    sb.Append(", ");
                 }
 
                 // Drops the trailing ", ". When no label was added this removes "{" and the last
                 // name character instead.
-                bt.Remove(bt.Length - 2, 2);
-                bt.Append("}");
+                sb.Remove(sb.Length - 2, 2);
+                sb.Append("}");
                 // AppendLine leaves a newline at the end of each string.
-                bt.AppendLine($" {metric.Value} {metric.DateTimeUnixMilliseconds}");
-                metricStrings.Add(bt.ToString());
+                sb.AppendLine($" {metric.Value} {metric.DateTimeUnixMilliseconds}");
+                metricStrings.Add(sb.ToString());
             }
         }
 

@@ -84,13 +84,13 @@ FROM Win32_PerfRawData_PerfOS_Processor";
             // than five modes.
             if (cpuInfo.PercentUserTime is not null)
             {
-                const string labelId = "windows_cpu_time_total";
+                const string metricName = "windows_cpu_time_total";
 
                 // The list is created on first use, so a metric name with no items never appears
                 // in the result.
-                if (!metricItems.ContainsKey(labelId))
+                if (!metricItems.ContainsKey(metricName))
                 {
-                    metricItems.Add(labelId, new List<MetricItem>());
+                    metricItems.Add(metricName, new List<MetricItem>());
                 }
 
                 var metricItem = new MetricItem()
@@ -108,16 +108,16 @@ FROM Win32_PerfRawData_PerfOS_Processor";
                     metricItem.Labels.TryAdd(tag.Key, tag.Value);
                 }
 
-                metricItems[labelId].Add(metricItem);
+                metricItems[metricName].Add(metricItem);
             }
 
             if (cpuInfo.PercentPrivilegedTime is not null)
             {
-                const string labelId = "windows_cpu_time_total";
+                const string metricName = "windows_cpu_time_total";
 
-                if (!metricItems.ContainsKey(labelId))
+                if (!metricItems.ContainsKey(metricName))
                 {
-                    metricItems.Add(labelId, new List<MetricItem>());
+                    metricItems.Add(metricName, new List<MetricItem>());
                 }
 
                 var metricItem = new MetricItem()
@@ -135,16 +135,16 @@ FROM Win32_PerfRawData_PerfOS_Processor";
                     metricItem.Labels.TryAdd(tag.Key, tag.Value);
                 }
 
-                metricItems[labelId].Add(metricItem);
+                metricItems[metricName].Add(metricItem);
             }
 
             if (cpuInfo.PercentInterruptTime is not null)
             {
-                const string labelId = "windows_cpu_time_total";
+                const string metricName = "windows_cpu_time_total";
 
-                if (!metricItems.ContainsKey(labelId))
+                if (!metricItems.ContainsKey(metricName))
                 {
-                    metricItems.Add(labelId, new List<MetricItem>());
+                    metricItems.Add(metricName, new List<MetricItem>());
                 }
 
                 var metricItem = new MetricItem()
@@ -162,16 +162,16 @@ FROM Win32_PerfRawData_PerfOS_Processor";
                     metricItem.Labels.TryAdd(tag.Key, tag.Value);
                 }
 
-                metricItems[labelId].Add(metricItem);
+                metricItems[metricName].Add(metricItem);
             }
 
             if (cpuInfo.PercentIdleTime is not null)
             {
-                const string labelId = "windows_cpu_time_total";
+                const string metricName = "windows_cpu_time_total";
 
-                if (!metricItems.ContainsKey(labelId))
+                if (!metricItems.ContainsKey(metricName))
                 {
-                    metricItems.Add(labelId, new List<MetricItem>());
+                    metricItems.Add(metricName, new List<MetricItem>());
                 }
 
                 var metricItem = new MetricItem()
@@ -189,16 +189,16 @@ FROM Win32_PerfRawData_PerfOS_Processor";
                     metricItem.Labels.TryAdd(tag.Key, tag.Value);
                 }
 
-                metricItems[labelId].Add(metricItem);
+                metricItems[metricName].Add(metricItem);
             }
 
             if (cpuInfo.PercentDPCTime is not null)
             {
-                const string labelId = "windows_cpu_time_total";
+                const string metricName = "windows_cpu_time_total";
 
-                if (!metricItems.ContainsKey(labelId))
+                if (!metricItems.ContainsKey(metricName))
                 {
-                    metricItems.Add(labelId, new List<MetricItem>());
+                    metricItems.Add(metricName, new List<MetricItem>());
                 }
 
                 var metricItem = new MetricItem()
@@ -216,7 +216,7 @@ FROM Win32_PerfRawData_PerfOS_Processor";
                     metricItem.Labels.TryAdd(tag.Key, tag.Value);
                 }
 
-                metricItems[labelId].Add(metricItem);
+                metricItems[metricName].Add(metricItem);
             }
         }
 

@@ -108,16 +108,16 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.PercentFreeSpace_Base is not null)
                 {
-                    const string labelId = "windows_logical_disk_size_bytes";
+                    const string metricName = "windows_logical_disk_size_bytes";
 
-                    if (!metricItems.ContainsKey(labelId))
+                    if (!metricItems.ContainsKey(metricName))
                     {
-                        metricItems.Add(labelId, new List<MetricItem>());
+                        metricItems.Add(metricName, new List<MetricItem>());
                     }
 
                     // The raw free-space base counter is treated as megabytes here, so a value of
                     // 100 becomes 104,857,600 bytes.
-                    metricItems[labelId].Add(new MetricItem()
+                    metricItems[metricName].Add(new MetricItem()
                     {
                         Labels = tags,
                         Value = speedPerfInfo.PercentFreeSpace_Base.Value * 1024d * 1024d,
@@ -127,16 +127,16 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.PercentFreeSpace is not null)
                 {
-                    const string labelId = "windows_logical_disk_free_bytes";
+                    const string metricName = "windows_logical_disk_free_bytes";
 
-                    if (!metricItems.ContainsKey(labelId))
+                    if (!metricItems.ContainsKey(metricName))
                     {
-                        metricItems.Add(labelId, new List<MetricItem>());
+                        metricItems.Add(metricName, new List<MetricItem>());
                     }
 
                     // The free space counter is scaled the same way, so its unit must match the
                     // base counter's for size and free space to be comparable.
-                    metricItems[labelId].Add(new MetricItem()
+                    metricItems[metricName].Add(new MetricItem()
                     {
                         Labels = tags,
                         Value = speedPerfInfo.PercentFreeSpace.Value * 1024d * 1024d,
@@ -147,14 +147,14 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.CurrentDiskQueueLength is not null)
                 {
-                    const string labelId = "windows_logical_disk_requests_queued";
+                    const string metricName = "windows_logical_disk_requests_queued";
 
-                    if (!metricItems.ContainsKey(labelId))
+                    if (!metricItems.ContainsKey(metricName))
                     {
-                        metricItems.Add(labelId, new List<MetricItem>());
+                        metricItems.Add(metricName, new List<MetricItem>());
                     }
 
-                    metricItems[labelId].Add(new MetricItem()
+                    metricItems[metricName].Add(new MetricItem()
                     {
                         Labels = tags,
                         Value = speedPerfInfo.CurrentDiskQueueLength.Value,
@@ -164,16 +164,16 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.AvgDiskReadQueueLength is not null)
                 {
-                    const string labelId = "windows_logical_disk_avg_read_requests_queued";
+                    const string metricName = "windows_logical_disk_avg_read_requests_queued";
 
-                    if (!metricItems.ContainsKey(labelId))
+                    if (!metricItems.ContainsKey(metricName))
                     {
-                        metricItems.Add(labelId, new List<MetricItem>());
+                        metricItems.Add(metricName, new List<MetricItem>());
                     }
 
                     // The result is rounded to 9 decimal places, so 12,345,678 ticks give
                     // 1.2345678.
-                    metricItems[labelId].Add(new MetricItem()
+                    metricItems[metricName].Add(new MetricItem()
                     {
                         Labels = tags,
                         Value = Math.Round(speedPerfInfo.AvgDiskReadQueueLength.Value / Scale100Ns, 9),
@@ -183,14 +183,14 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.AvgDiskWriteQueueLength is not null)
                 {
-                    const string labelId = "windows_logical_disk_avg_write_requests_queued";
+                    const string metricName = "windows_logical_disk_avg_write_requests_queued";
 
-                    if (!metricItems.ContainsKey(labelId))
+                    if (!metricItems.ContainsKey(metricName))
                     {
-                        metricItems.Add(labelId, new List<MetricItem>());
+                        metricItems.Add(metricName, new List<MetricItem>());
                     }
 
-                    metricItems[labelId].Add(new MetricItem()
+                    metricItems[metricName].Add(new MetricItem()
                     {
                         Labels = tags,
                         Value = Math.Round(speedPerfInfo.AvgDiskWriteQueueLength.Value / Scale100Ns, 9),
@@ -200,16 +200,16 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.PercentDiskWriteTime is not null)
                 {
-                    const string labelId = "windows_logical_disk_write_seconds_total";
+                    const string metricName = "windows_logical_disk_write_seconds_total";
 
-                    if (!metricItems.ContainsKey(labelId))
+                    if (!metricItems.ContainsKey(metricName))
                     {
-                        metricItems.Add(labelId, new List<MetricItem>());
+                        metricItems.Add(metricName, new List<MetricItem>());
                     }
 
                     // This is the cumulative write-busy time converted from ticks to seconds, so
                     // 50,000,000 ticks report as 5 seconds.
-                    metricItems[labelId].Add(new MetricItem()
+                    metricItems[metricName].Add(new MetricItem()
                     {
                         Labels = tags,
                         Value = speedPerfInfo.PercentDiskWriteTime.Value / Scale100Ns,
@@ -219,16 +219,16 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.DiskWritesPersec is not null)
                 {
-                    const string labelId = "windows_logical_disk_writes_total";
+                    const string metricName = "windows_logical_disk_writes_total";
 
-                    if (!metricItems.ContainsKey(labelId))
+                    if (!metricItems.ContainsKey(metricName))
                     {
-                        metricItems.Add(labelId, new List<MetricItem>());
+                        metricItems.Add(metricName, new List<MetricItem>());
                     }
 
                     // The raw counter is a running count of operations and is passed through
                     // unscaled as a total.
-                    metricItems[labelId].Add(new MetricItem()
+                    metricItems[metricName].Add(new MetricItem()
                     {
                         Labels = tags,
                         Value = speedPerfInfo.DiskWritesPersec.Value,
@@ -238,14 +238,14 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.DiskReadsPersec is not null)
                 {
-                    const string labelId = "windows_logical_disk_reads_total";
+                    const string metricName = "windows_logical_disk_reads_total";
 
-                    if (!metricItems.ContainsKey(labelId))
+                    if (!metricItems.ContainsKey(metricName))
                     {
-                        metricItems.Add(labelId, new List<MetricItem>());
+                        metricItems.Add(metricName, new List<MetricItem>());
                     }
 
-                    metricItems[labelId].Add(new MetricItem()
+                    metricItems[metricName].Add(new MetricItem()
                     {
                         Labels = tags,
                         Value = speedPerfInfo.DiskReadsPersec.Value,
