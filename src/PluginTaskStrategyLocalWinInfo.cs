@@ -1,3 +1,4 @@
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Helpers;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Services;
@@ -60,7 +61,7 @@ public sealed class PluginTaskStrategyLocalWinInfo : IPluginTaskStrategy
         if (metricCollectors == null || !metricCollectors.Any())
             return new Dictionary<string, object>();
 
-        var metricsValues = new Dictionary<string, List<string>> { ["metrics"] = new() };
+        var metricsValues = new Dictionary<string, List<string>> { [Constants.ResultMetricsKey] = new() };
         // Cancellation is only checked between collectors, so one running collector is not
         // interrupted here; the output keeps whatever was gathered so far.
         foreach (var metricCollector in metricCollectors)
@@ -71,7 +72,7 @@ public sealed class PluginTaskStrategyLocalWinInfo : IPluginTaskStrategy
             // Collector failures are caught in the base class and return an empty set, so one
             // failing category does not stop the others.
             var metrics = metricCollector.GetMetrics(connection, options);
-            metricsValues["metrics"].AddRange(_metricsService.BuildMetricString(metrics, taskParameters));
+            metricsValues[Constants.ResultMetricsKey].AddRange(_metricsService.BuildMetricString(metrics, taskParameters));
         }
 
         _logger.LogInformation("Metrics count: {Count}", metricsValues.Values.Sum(x => x.Count));

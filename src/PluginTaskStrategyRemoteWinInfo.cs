@@ -1,3 +1,4 @@
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Helpers;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Models.Configs;
@@ -67,7 +68,7 @@ public sealed class PluginTaskStrategyRemoteWinInfo : IPluginTaskStrategy
         if (metricCollectors == null || !metricCollectors.Any())
             return new Dictionary<string, object>();
 
-        var metricsValues = new Dictionary<string, List<string>> { ["metrics"] = new() };
+        var metricsValues = new Dictionary<string, List<string>> { [Constants.ResultMetricsKey] = new() };
         // A timeout stops further collectors but still returns the lines already built.
         foreach (var metricCollector in metricCollectors)
         {
@@ -75,7 +76,7 @@ public sealed class PluginTaskStrategyRemoteWinInfo : IPluginTaskStrategy
                 break;
 
             var metrics = metricCollector.GetMetrics(connection, scrapeOptions);
-            metricsValues["metrics"].AddRange(_metricsService.BuildMetricString(metrics, taskParameters));
+            metricsValues[Constants.ResultMetricsKey].AddRange(_metricsService.BuildMetricString(metrics, taskParameters));
         }
 
         _logger.LogInformation("Metrics count: {Count}", metricsValues.Values.Sum(x => x.Count));

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Extentions;
 using Agent.Plugins.WinInfo.Models;
 
@@ -15,28 +16,28 @@ public static class MetricsHelper
         List<string> listMetricSourceCategories = new();
 
         if (config.ScrapeConfig?.ScrapeCpu?.Enabled == true)
-            listMetricSourceCategories.Add("cpu");
+            listMetricSourceCategories.Add(Constants.MetricCategories.Cpu);
 
         if (config.ScrapeConfig?.ScrapeMemory?.Enabled == true)
-            listMetricSourceCategories.Add("memory");
+            listMetricSourceCategories.Add(Constants.MetricCategories.Memory);
 
         if (config.ScrapeConfig?.ScrapeOsInfo?.Enabled == true)
-            listMetricSourceCategories.Add("os");
+            listMetricSourceCategories.Add(Constants.MetricCategories.Os);
 
         if (config.ScrapeConfig?.ScrapeNetwork?.Enabled == true)
-            listMetricSourceCategories.Add("network");
+            listMetricSourceCategories.Add(Constants.MetricCategories.Network);
 
         if (config.ScrapeConfig?.ScrapeLogicalDisk?.Enabled == true)
-            listMetricSourceCategories.Add("logicalDisk");
+            listMetricSourceCategories.Add(Constants.MetricCategories.LogicalDisk);
 
         if (config.ScrapeConfig?.ScrapeDisk?.Enabled == true)
-            listMetricSourceCategories.Add("disk");
+            listMetricSourceCategories.Add(Constants.MetricCategories.Disk);
 
         if (config.ScrapeConfig?.ScrapeServices?.Enabled == true)
-            listMetricSourceCategories.Add("service");
+            listMetricSourceCategories.Add(Constants.MetricCategories.Service);
 
         if (config.ScrapeConfig?.ScrapeProcesses?.Enabled == true)
-            listMetricSourceCategories.Add("process");
+            listMetricSourceCategories.Add(Constants.MetricCategories.Process);
 
         return listMetricSourceCategories;
     }

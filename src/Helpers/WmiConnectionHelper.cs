@@ -1,5 +1,6 @@
 using System.Net;
 using System.Security;
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Models.Configs;
 using WmiLight;
@@ -27,7 +28,7 @@ public static class WmiConnectionHelper
         {
             EnablePackageEncryption = true
         };
-        string rawNamespace = string.IsNullOrEmpty(config.Namespace) ? "root\\cimv2" : config.Namespace;
+        string rawNamespace = string.IsNullOrEmpty(config.Namespace) ? Constants.WmiNamespace : config.Namespace;
         string path = @"\\" + config.Host + @"\" + rawNamespace;
 
         return new WmiConnectionSettings(path, credentials, connectionOptions);

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models.Configs;
 
 namespace Agent.Plugins.WinInfo.Models;
@@ -17,7 +18,7 @@ public class TaskParameters
     /// <summary>
     /// Parsed by ToTimeSpan; "10s" means ten seconds.
     /// </summary>
-    public string ScrapeTimeout { get; set; } = "10s";
+    public string ScrapeTimeout { get; set; } = Constants.ScrapeTimeout;
 
     public ScrapeConfigWithCategories? ScrapeConfig { get; set; }
 

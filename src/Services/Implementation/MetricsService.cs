@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Models.Configs;
 using Agent.Plugins.WinInfo.ServiceOptions;
@@ -84,7 +85,7 @@ public class MetricsService : IMetricsService
 
                 if (taskParameters.ConfigItemId.HasValue)
                 {
-                    sb.Append($"{"configItemId"}=\"{taskParameters.ConfigItemId}\"");
+                    sb.Append($"{Constants.MetricsRequestLabels.ConfigItemIdLabelName}=\"{taskParameters.ConfigItemId}\"");
                     sb.Append(", ");
                 }
 

@@ -1,3 +1,4 @@
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.ServiceOptions;
 using Microsoft.Extensions.Logging;
@@ -67,7 +68,7 @@ internal abstract class SystemMetricCollectorBase : ISystemMetricCollector
 	{
 		var labels = new Dictionary<string, string>
 		{
-			["instance"] = options.DnsHostName
+			[Constants.MetricsRequestLabels.InstanceLabelName] = options.DnsHostName
 		};
 
 		foreach (var resultKey in metrics.Keys)

@@ -1,3 +1,4 @@
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Models.Configs;
 using Agent.Plugins.WinInfo.Parsers;
@@ -23,7 +24,7 @@ FROM Win32_PerfRawData_PerfOS_Processor";
     /// seconds: 25,000,000 ticks become 2.5.
     /// </summary>
     private const double Scale100Ns = 10000000.0;
-    public WinCpuUsageCollector(ILogger<WinCpuUsageCollector> logger, IWmiProvider wmiProvider) : base(logger, "cpu")
+    public WinCpuUsageCollector(ILogger<WinCpuUsageCollector> logger, IWmiProvider wmiProvider) : base(logger, Constants.MetricCategories.Cpu)
     {
         _wmiProvider = wmiProvider;
     }
@@ -54,12 +55,12 @@ FROM Win32_PerfRawData_PerfOS_Processor";
 
         if (!string.IsNullOrEmpty(config.ConfigItemComponent))
         {
-            tags.Add("configItemComponent", config.ConfigItemComponent);
+            tags.Add(Constants.MetricsRequestLabels.ConfigItemComponent, config.ConfigItemComponent);
         }
 
         if (!string.IsNullOrEmpty(config.ConfigItemComponentSlot))
         {
-            tags.Add("configItemComponentSlot", config.ConfigItemComponentSlot);
+            tags.Add(Constants.MetricsRequestLabels.ConfigItemComponentSlot, config.ConfigItemComponentSlot);
         }
 
         Logger.LogDebug("Parsing result for {Category} metrics", Category);

@@ -1,3 +1,4 @@
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Models.Configs;
 using Agent.Plugins.WinInfo.Parsers;
@@ -28,7 +29,7 @@ internal sealed class WinDiskCollector : SystemMetricCollectorBase
     Status
 FROM Win32_DiskDrive";
     private readonly IWmiProvider _wmiProvider;
-    public WinDiskCollector(ILogger<WinDiskCollector> logger, IWmiProvider wmiProvider) : base(logger, "disk")
+    public WinDiskCollector(ILogger<WinDiskCollector> logger, IWmiProvider wmiProvider) : base(logger, Constants.MetricCategories.Disk)
     {
         _wmiProvider = wmiProvider;
     }

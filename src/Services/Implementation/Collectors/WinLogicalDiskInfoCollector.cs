@@ -1,3 +1,4 @@
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Models.Configs;
 using Agent.Plugins.WinInfo.Parsers;
@@ -37,7 +38,7 @@ FROM Win32_LogicalDisk";
     private const double Scale100Ns = 10000000.0;
     private readonly IWmiProvider _wmiProvider;
 
-    public WinLogicalDiskInfoCollector(ILogger<WinLogicalDiskInfoCollector> logger, IWmiProvider wmiProvider) : base(logger, "logicalDisk")
+    public WinLogicalDiskInfoCollector(ILogger<WinLogicalDiskInfoCollector> logger, IWmiProvider wmiProvider) : base(logger, Constants.MetricCategories.LogicalDisk)
     {
         _wmiProvider = wmiProvider;
     }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Parsers;
 using Agent.Plugins.WinInfo.ServiceOptions;
@@ -38,7 +39,7 @@ internal sealed class WinMemoryUsageCollector : SystemMetricCollectorBase
     private readonly IWmiProvider _wmiProvider;
     
     public WinMemoryUsageCollector(ILogger<WinMemoryUsageCollector> logger, IWmiProvider wmiProvider)
-        : base(logger, "memory")
+        : base(logger, Constants.MetricCategories.Memory)
     {
         _wmiProvider = wmiProvider;
     }
@@ -83,9 +84,9 @@ internal sealed class WinMemoryUsageCollector : SystemMetricCollectorBase
         // component values add no label at all.
         Dictionary<string, string> labels = new();
         if (!String.IsNullOrEmpty(memoryConfig.ConfigItemComponent))
-            labels.Add("configItemComponent", memoryConfig.ConfigItemComponent);
+            labels.Add(Constants.MetricsRequestLabels.ConfigItemComponent, memoryConfig.ConfigItemComponent);
         if (!String.IsNullOrEmpty(memoryConfig.ConfigItemComponentSlot))
-            labels.Add("configItemComponentSlot", memoryConfig.ConfigItemComponentSlot);
+            labels.Add(Constants.MetricsRequestLabels.ConfigItemComponentSlot, memoryConfig.ConfigItemComponentSlot);
         
         Logger.LogDebug("Parsing result for {Category} metrics", Category);
         foreach (var windowsMemoryInfo in windowsMemoryInfoList)

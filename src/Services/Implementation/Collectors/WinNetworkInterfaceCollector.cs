@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Models.Configs;
 using Agent.Plugins.WinInfo.Parsers;
@@ -32,7 +33,7 @@ internal sealed class WinNetworkInterfaceCollector : SystemMetricCollectorBase
     private readonly IWmiProvider _wmiProvider;
     
     public WinNetworkInterfaceCollector(ILogger<WinNetworkInterfaceCollector> logger, IWmiProvider wmiProvider)
-        : base(logger, "network")
+        : base(logger, Constants.MetricCategories.Network)
     {
         _wmiProvider = wmiProvider;
     }

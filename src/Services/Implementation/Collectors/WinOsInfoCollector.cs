@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Parsers;
 using Microsoft.Extensions.Logging;
@@ -25,7 +26,7 @@ internal sealed class WinOsInfoCollector : SystemMetricCollectorBase
     private readonly IWmiProvider _wmiProvider;
     
     public WinOsInfoCollector(ILogger<WinOsInfoCollector> logger, IWmiProvider wmiProvider)
-        : base(logger, "os")
+        : base(logger, Constants.MetricCategories.Os)
     {
         _wmiProvider = wmiProvider;
     }

@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Models.Configs;
 using Agent.Plugins.WinInfo.Parsers;
@@ -51,7 +52,7 @@ FROM Win32_Process";
 
     public WinProcessCollector(
         ILogger<WinProcessCollector> logger,
-        IWmiProvider wmiProvider) : base(logger, "process")
+        IWmiProvider wmiProvider) : base(logger, Constants.MetricCategories.Process)
     {
         _wmiProvider = wmiProvider;
     }
@@ -84,12 +85,12 @@ FROM Win32_Process";
 
             if (!string.IsNullOrEmpty(processConfig.ConfigItemComponent))
             {
-                defaultLabels.Add($"configItemComponent", processConfig.ConfigItemComponent);
+                defaultLabels.Add(Constants.MetricsRequestLabels.ConfigItemComponent, processConfig.ConfigItemComponent);
             }
 
             if (!string.IsNullOrEmpty(processConfig.ConfigItemComponentSlot))
             {
-                defaultLabels.Add("configItemComponentSlot", processConfig.ConfigItemComponentSlot);
+                defaultLabels.Add(Constants.MetricsRequestLabels.ConfigItemComponentSlot, processConfig.ConfigItemComponentSlot);
             }
 
             // Two separate queries run per entry, so a host with N entries issues 2N WMI calls per

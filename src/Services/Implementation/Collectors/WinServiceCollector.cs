@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Agent.Plugins.WinInfo.Configuration;
 using Agent.Plugins.WinInfo.Models;
 using Agent.Plugins.WinInfo.Models.Configs;
 using Agent.Plugins.WinInfo.Parsers;
@@ -47,7 +48,7 @@ FROM Win32_Service";
 
     public WinServiceCollector(
         ILogger<WinServiceCollector> logger,
-        IWmiProvider wmiProvider) : base(logger, "service")
+        IWmiProvider wmiProvider) : base(logger, Constants.MetricCategories.Service)
     {
         _wmiProvider = wmiProvider;
     }
