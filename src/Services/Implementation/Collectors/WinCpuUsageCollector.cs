@@ -85,7 +85,7 @@ FROM Win32_PerfRawData_PerfOS_Processor";
             // than five modes.
             if (cpuInfo.PercentUserTime is not null)
             {
-                const string metricName = "windows_cpu_time_total";
+                const string metricName = Constants.MetricNames.Windows.CpuMetrics.TimeTotal;
 
                 // The list is created on first use, so a metric name with no items never appears
                 // in the result.
@@ -114,7 +114,7 @@ FROM Win32_PerfRawData_PerfOS_Processor";
 
             if (cpuInfo.PercentPrivilegedTime is not null)
             {
-                const string metricName = "windows_cpu_time_total";
+                const string metricName = Constants.MetricNames.Windows.CpuMetrics.TimeTotal;
 
                 if (!metricItems.ContainsKey(metricName))
                 {
@@ -141,7 +141,7 @@ FROM Win32_PerfRawData_PerfOS_Processor";
 
             if (cpuInfo.PercentInterruptTime is not null)
             {
-                const string metricName = "windows_cpu_time_total";
+                const string metricName = Constants.MetricNames.Windows.CpuMetrics.TimeTotal;
 
                 if (!metricItems.ContainsKey(metricName))
                 {
@@ -168,7 +168,7 @@ FROM Win32_PerfRawData_PerfOS_Processor";
 
             if (cpuInfo.PercentIdleTime is not null)
             {
-                const string metricName = "windows_cpu_time_total";
+                const string metricName = Constants.MetricNames.Windows.CpuMetrics.TimeTotal;
 
                 if (!metricItems.ContainsKey(metricName))
                 {
@@ -195,7 +195,7 @@ FROM Win32_PerfRawData_PerfOS_Processor";
 
             if (cpuInfo.PercentDPCTime is not null)
             {
-                const string metricName = "windows_cpu_time_total";
+                const string metricName = Constants.MetricNames.Windows.CpuMetrics.TimeTotal;
 
                 if (!metricItems.ContainsKey(metricName))
                 {

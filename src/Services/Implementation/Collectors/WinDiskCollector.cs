@@ -94,12 +94,12 @@ FROM Win32_DiskDrive";
                     metricItem.Labels.TryAdd(tag.Key, tag.Value);
                 }
 
-                if (!metricItems.ContainsKey("windows_diskdrive_info"))
+                if (!metricItems.ContainsKey(Constants.MetricNames.Windows.DiskMetrics.Info))
                 {
-                    metricItems.Add("windows_diskdrive_info", new List<MetricItem>());
+                    metricItems.Add(Constants.MetricNames.Windows.DiskMetrics.Info, new List<MetricItem>());
                 }
 
-                metricItems["windows_diskdrive_info"].Add(metricItem);
+                metricItems[Constants.MetricNames.Windows.DiskMetrics.Info].Add(metricItem);
 
                 foreach (var status in _statuses)
                 {
@@ -119,12 +119,12 @@ FROM Win32_DiskDrive";
                         statusMetricItem.Labels.TryAdd(tag.Key, tag.Value);
                     }
 
-                    if (!metricItems.ContainsKey("windows_diskdrive_status"))
+                    if (!metricItems.ContainsKey(Constants.MetricNames.Windows.DiskMetrics.Status))
                     {
-                        metricItems.Add("windows_diskdrive_status", new List<MetricItem>());
+                        metricItems.Add(Constants.MetricNames.Windows.DiskMetrics.Status, new List<MetricItem>());
                     }
 
-                    metricItems["windows_diskdrive_status"].Add(statusMetricItem);
+                    metricItems[Constants.MetricNames.Windows.DiskMetrics.Status].Add(statusMetricItem);
                 }
 
             }

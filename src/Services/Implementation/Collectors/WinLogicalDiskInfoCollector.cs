@@ -109,7 +109,7 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.PercentFreeSpace_Base is not null)
                 {
-                    const string metricName = "windows_logical_disk_size_bytes";
+                    const string metricName = Constants.MetricNames.Windows.LogicalDiskMetrics.Size;
 
                     if (!metricItems.ContainsKey(metricName))
                     {
@@ -128,7 +128,7 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.PercentFreeSpace is not null)
                 {
-                    const string metricName = "windows_logical_disk_free_bytes";
+                    const string metricName = Constants.MetricNames.Windows.LogicalDiskMetrics.Free;
 
                     if (!metricItems.ContainsKey(metricName))
                     {
@@ -148,7 +148,7 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.CurrentDiskQueueLength is not null)
                 {
-                    const string metricName = "windows_logical_disk_requests_queued";
+                    const string metricName = Constants.MetricNames.Windows.LogicalDiskMetrics.RequestsEnq;
 
                     if (!metricItems.ContainsKey(metricName))
                     {
@@ -165,7 +165,7 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.AvgDiskReadQueueLength is not null)
                 {
-                    const string metricName = "windows_logical_disk_avg_read_requests_queued";
+                    const string metricName = Constants.MetricNames.Windows.LogicalDiskMetrics.ReadRequestsAvgEnq;
 
                     if (!metricItems.ContainsKey(metricName))
                     {
@@ -184,7 +184,7 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.AvgDiskWriteQueueLength is not null)
                 {
-                    const string metricName = "windows_logical_disk_avg_write_requests_queued";
+                    const string metricName = Constants.MetricNames.Windows.LogicalDiskMetrics.WriteRequestsAvgEnq;
 
                     if (!metricItems.ContainsKey(metricName))
                     {
@@ -201,7 +201,7 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.PercentDiskWriteTime is not null)
                 {
-                    const string metricName = "windows_logical_disk_write_seconds_total";
+                    const string metricName = Constants.MetricNames.Windows.LogicalDiskMetrics.WriteSecondsTotal;
 
                     if (!metricItems.ContainsKey(metricName))
                     {
@@ -220,7 +220,7 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.DiskWritesPersec is not null)
                 {
-                    const string metricName = "windows_logical_disk_writes_total";
+                    const string metricName = Constants.MetricNames.Windows.LogicalDiskMetrics.WritesTotal;
 
                     if (!metricItems.ContainsKey(metricName))
                     {
@@ -239,7 +239,7 @@ FROM Win32_LogicalDisk";
 
                 if (speedPerfInfo.DiskReadsPersec is not null)
                 {
-                    const string metricName = "windows_logical_disk_reads_total";
+                    const string metricName = Constants.MetricNames.Windows.LogicalDiskMetrics.ReadsTotal;
 
                     if (!metricItems.ContainsKey(metricName))
                     {

@@ -99,11 +99,11 @@ internal sealed class WinMemoryUsageCollector : SystemMetricCollectorBase
             {
                 // The list is created only when the first sample with this field appears, so a
                 // metric with no values never shows up as an empty key.
-                if (!metric.ContainsKey("windows_os_physical_memory_free_bytes"))
-                    metric.Add("windows_os_physical_memory_free_bytes", new List<MetricItem>());
+                if (!metric.ContainsKey(Constants.MetricNames.Windows.MemoryMetrics.PhysicalMemoryFree))
+                    metric.Add(Constants.MetricNames.Windows.MemoryMetrics.PhysicalMemoryFree, new List<MetricItem>());
 
                 // Kilobytes to bytes: 4,194,304 KB × 1024 = 4,294,967,296 bytes.
-                metric["windows_os_physical_memory_free_bytes"].Add(
+                metric[Constants.MetricNames.Windows.MemoryMetrics.PhysicalMemoryFree].Add(
                     new MetricItem
                     {
                         Labels = labels, 
@@ -115,10 +115,10 @@ internal sealed class WinMemoryUsageCollector : SystemMetricCollectorBase
             if (windowsMemoryInfo.TotalPhysicalMemory != null)
             {
             
-                if (!metric.ContainsKey("windows_cs_physical_memory_bytes"))
-                    metric.Add("windows_cs_physical_memory_bytes", new List<MetricItem>());
+                if (!metric.ContainsKey(Constants.MetricNames.Windows.MemoryMetrics.TotalPhysicalMemory))
+                    metric.Add(Constants.MetricNames.Windows.MemoryMetrics.TotalPhysicalMemory, new List<MetricItem>());
                 
-                metric["windows_cs_physical_memory_bytes"].Add(
+                metric[Constants.MetricNames.Windows.MemoryMetrics.TotalPhysicalMemory].Add(
                     new MetricItem
                     {
                         Labels = labels, 
@@ -130,12 +130,12 @@ internal sealed class WinMemoryUsageCollector : SystemMetricCollectorBase
             if (windowsMemoryInfo.FreeVirtualMemory != null)
             {
             
-                if (!metric.ContainsKey("windows_os_virtual_memory_free_bytes"))
-                    metric.Add("windows_os_virtual_memory_free_bytes", new List<MetricItem>());
+                if (!metric.ContainsKey(Constants.MetricNames.Windows.MemoryMetrics.VirtualMemoryFree))
+                    metric.Add(Constants.MetricNames.Windows.MemoryMetrics.VirtualMemoryFree, new List<MetricItem>());
                 
                 // Also converted from kilobytes, for example 2,000,000 KB × 1024 = 2,048,000,000
                 // bytes.
-                metric["windows_os_virtual_memory_free_bytes"].Add(
+                metric[Constants.MetricNames.Windows.MemoryMetrics.VirtualMemoryFree].Add(
                     new MetricItem
                     {
                         Labels = labels, 
@@ -147,10 +147,10 @@ internal sealed class WinMemoryUsageCollector : SystemMetricCollectorBase
             if (windowsMemoryInfo.TotalVirtualMemorySize != null)
             {
             
-                if (!metric.ContainsKey("windows_os_virtual_memory_bytes"))
-                    metric.Add("windows_os_virtual_memory_bytes", new List<MetricItem>());
+                if (!metric.ContainsKey(Constants.MetricNames.Windows.MemoryMetrics.VirtualMemory))
+                    metric.Add(Constants.MetricNames.Windows.MemoryMetrics.VirtualMemory, new List<MetricItem>());
                 
-                metric["windows_os_virtual_memory_bytes"].Add(
+                metric[Constants.MetricNames.Windows.MemoryMetrics.VirtualMemory].Add(
                     new MetricItem
                     {
                         Labels = labels, 

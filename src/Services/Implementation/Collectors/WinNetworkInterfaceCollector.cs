@@ -99,12 +99,12 @@ internal sealed class WinNetworkInterfaceCollector : SystemMetricCollectorBase
             // for that metric while the others are still emitted.
             if (windowsNetworkInfo.PacketsReceivedErrors != null)
             {
-                if (!metric.ContainsKey("windows_net_packets_received_errors_total"))
-                    metric.Add("windows_net_packets_received_errors_total", new List<MetricItem>());
+                if (!metric.ContainsKey(Constants.MetricNames.Windows.NetworkMetrics.PacketsReceivedErrors))
+                    metric.Add(Constants.MetricNames.Windows.NetworkMetrics.PacketsReceivedErrors, new List<MetricItem>());
 
                 // The value is passed through as reported by the formatted counter, with no
                 // scaling.
-                metric["windows_net_packets_received_errors_total"].Add(
+                metric[Constants.MetricNames.Windows.NetworkMetrics.PacketsReceivedErrors].Add(
                     new MetricItem
                     {
                         Labels = labels, 
@@ -115,10 +115,10 @@ internal sealed class WinNetworkInterfaceCollector : SystemMetricCollectorBase
             
             if (windowsNetworkInfo.PacketsReceivedPerSec != null)
             {
-                if (!metric.ContainsKey("windows_net_packets_received"))
-                    metric.Add("windows_net_packets_received", new List<MetricItem>());
+                if (!metric.ContainsKey(Constants.MetricNames.Windows.NetworkMetrics.PacketsReceived))
+                    metric.Add(Constants.MetricNames.Windows.NetworkMetrics.PacketsReceived, new List<MetricItem>());
 
-                metric["windows_net_packets_received"].Add(
+                metric[Constants.MetricNames.Windows.NetworkMetrics.PacketsReceived].Add(
                     new MetricItem
                     {
                         Labels = labels, 
@@ -129,10 +129,10 @@ internal sealed class WinNetworkInterfaceCollector : SystemMetricCollectorBase
             
             if (windowsNetworkInfo.PacketsOutboundErrors != null)
             {
-                if (!metric.ContainsKey("windows_net_packets_outbound_errors_total"))
-                    metric.Add("windows_net_packets_outbound_errors_total", new List<MetricItem>());
+                if (!metric.ContainsKey(Constants.MetricNames.Windows.NetworkMetrics.PacketsOutboundErrors))
+                    metric.Add(Constants.MetricNames.Windows.NetworkMetrics.PacketsOutboundErrors, new List<MetricItem>());
 
-                metric["windows_net_packets_outbound_errors_total"].Add(
+                metric[Constants.MetricNames.Windows.NetworkMetrics.PacketsOutboundErrors].Add(
                     new MetricItem
                     {
                         Labels = labels, 
@@ -143,10 +143,10 @@ internal sealed class WinNetworkInterfaceCollector : SystemMetricCollectorBase
             
             if (windowsNetworkInfo.PacketsSentPerSec != null)
             {
-                if (!metric.ContainsKey("windows_net_packets_sent"))
-                    metric.Add("windows_net_packets_sent", new List<MetricItem>());
+                if (!metric.ContainsKey(Constants.MetricNames.Windows.NetworkMetrics.PacketsSent))
+                    metric.Add(Constants.MetricNames.Windows.NetworkMetrics.PacketsSent, new List<MetricItem>());
 
-                metric["windows_net_packets_sent"].Add(
+                metric[Constants.MetricNames.Windows.NetworkMetrics.PacketsSent].Add(
                     new MetricItem
                     {
                         Labels = labels, 
@@ -157,10 +157,10 @@ internal sealed class WinNetworkInterfaceCollector : SystemMetricCollectorBase
             
             if (windowsNetworkInfo.BytesTotalPerSec != null)
             {
-                if (!metric.ContainsKey("windows_net_bytes"))
-                    metric.Add("windows_net_bytes", new List<MetricItem>());
+                if (!metric.ContainsKey(Constants.MetricNames.Windows.NetworkMetrics.Bytes))
+                    metric.Add(Constants.MetricNames.Windows.NetworkMetrics.Bytes, new List<MetricItem>());
 
-                metric["windows_net_bytes"].Add(
+                metric[Constants.MetricNames.Windows.NetworkMetrics.Bytes].Add(
                     new MetricItem
                     {
                         Labels = labels,
@@ -171,12 +171,12 @@ internal sealed class WinNetworkInterfaceCollector : SystemMetricCollectorBase
             
             if (windowsNetworkInfo.CurrentBandwidth != null)
             {
-                if (!metric.ContainsKey("windows_net_current_bandwidth_bytes"))
-                    metric.Add("windows_net_current_bandwidth_bytes", new List<MetricItem>());
+                if (!metric.ContainsKey(Constants.MetricNames.Windows.NetworkMetrics.BandwidthBytes))
+                    metric.Add(Constants.MetricNames.Windows.NetworkMetrics.BandwidthBytes, new List<MetricItem>());
 
                 // CurrentBandwidth is in bits per second; dividing by 8 gives bytes, for example
                 // 1,000,000,000 / 8 = 125,000,000.
-                metric["windows_net_current_bandwidth_bytes"].Add(
+                metric[Constants.MetricNames.Windows.NetworkMetrics.BandwidthBytes].Add(
                     new MetricItem
                     {
                         Labels = labels, 

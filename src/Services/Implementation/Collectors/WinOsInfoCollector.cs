@@ -80,11 +80,11 @@ internal sealed class WinOsInfoCollector : SystemMetricCollectorBase
             { "fqdn", fqdnDomain ?? "Undetermined" }
         };
         
-        if (!metric.ContainsKey("windows_os_info"))
-            metric.Add("windows_os_info", new List<MetricItem>());
+        if (!metric.ContainsKey(Constants.MetricNames.Windows.OsMetrics.Info))
+            metric.Add(Constants.MetricNames.Windows.OsMetrics.Info, new List<MetricItem>());
 
         // One sample per run, stamped with the shared collection time.
-        metric["windows_os_info"].Add(
+        metric[Constants.MetricNames.Windows.OsMetrics.Info].Add(
             new MetricItem
             {
                 Labels = labels, 

@@ -144,12 +144,12 @@ FROM Win32_Process";
                         stateMetricItem.Labels.TryAdd(label.Key, label.Value);
                     }
 
-                    if (!metricsMap.ContainsKey("proc_state"))
+                    if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ProcessMetrics.State))
                     {
-                        metricsMap.Add("proc_state", new List<MetricItem>());
+                        metricsMap.Add(Constants.MetricNames.Windows.ProcessMetrics.State, new List<MetricItem>());
                     }
 
-                    metricsMap["proc_state"].Add(stateMetricItem);
+                    metricsMap[Constants.MetricNames.Windows.ProcessMetrics.State].Add(stateMetricItem);
 
                     // One item per name counts the instances whose command line matches the regex:
                     // a later match of the same name adds one to it.
@@ -172,12 +172,12 @@ FROM Win32_Process";
                         totalCountMetricItem.Labels.TryAdd(label.Key, label.Value);
                     }
 
-                    if (!metricsMap.ContainsKey("proc_num"))
+                    if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ProcessMetrics.Count))
                     {
-                        metricsMap.Add("proc_num", new List<MetricItem>());
+                        metricsMap.Add(Constants.MetricNames.Windows.ProcessMetrics.Count, new List<MetricItem>());
                     }
 
-                    metricsMap["proc_num"].Add(totalCountMetricItem);
+                    metricsMap[Constants.MetricNames.Windows.ProcessMetrics.Count].Add(totalCountMetricItem);
                 }
             }
 
@@ -206,12 +206,12 @@ FROM Win32_Process";
                         cpuTimeMetricItem.Labels.TryAdd(label.Key, label.Value);
                     }
 
-                    if (!metricsMap.ContainsKey("proc_cpu_seconds_total"))
+                    if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ProcessMetrics.Cpu))
                     {
-                        metricsMap.Add("proc_cpu_seconds_total", new List<MetricItem>());
+                        metricsMap.Add(Constants.MetricNames.Windows.ProcessMetrics.Cpu, new List<MetricItem>());
                     }
 
-                    metricsMap["proc_cpu_seconds_total"].Add(cpuTimeMetricItem);
+                    metricsMap[Constants.MetricNames.Windows.ProcessMetrics.Cpu].Add(cpuTimeMetricItem);
                 }
 
                 if (perfProcessInfo is { WorkingSetPrivate: > 0 })
@@ -228,12 +228,12 @@ FROM Win32_Process";
                         memoryBytesMetricItem.Labels.TryAdd(label.Key, label.Value);
                     }
 
-                    if (!metricsMap.ContainsKey("proc_memory_bytes"))
+                    if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ProcessMetrics.Memory))
                     {
-                        metricsMap.Add("proc_memory_bytes", new List<MetricItem>());
+                        metricsMap.Add(Constants.MetricNames.Windows.ProcessMetrics.Memory, new List<MetricItem>());
                     }
 
-                    metricsMap["proc_memory_bytes"].Add(memoryBytesMetricItem);
+                    metricsMap[Constants.MetricNames.Windows.ProcessMetrics.Memory].Add(memoryBytesMetricItem);
                 }
 
                 if (perfProcessInfo is { ThreadCount: > 0 })
@@ -250,12 +250,12 @@ FROM Win32_Process";
                         countThreadsMetricItem.Labels.TryAdd(label.Key, label.Value);
                     }
 
-                    if (!metricsMap.ContainsKey("proc_num_threads"))
+                    if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ProcessMetrics.ThreadsCount))
                     {
-                        metricsMap.Add("proc_num_threads", new List<MetricItem>());
+                        metricsMap.Add(Constants.MetricNames.Windows.ProcessMetrics.ThreadsCount, new List<MetricItem>());
                     }
 
-                    metricsMap["proc_num_threads"].Add(countThreadsMetricItem);
+                    metricsMap[Constants.MetricNames.Windows.ProcessMetrics.ThreadsCount].Add(countThreadsMetricItem);
                 }
 
                 if (perfProcessInfo is { IOReadBytesPerSec: > 0 })
@@ -272,12 +272,12 @@ FROM Win32_Process";
                         readBytesMetricItem.Labels.TryAdd(label.Key, label.Value);
                     }
 
-                    if (!metricsMap.ContainsKey("proc_read_bytes_total"))
+                    if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ProcessMetrics.ReadBytesTotal))
                     {
-                        metricsMap.Add("proc_read_bytes_total", new List<MetricItem>());
+                        metricsMap.Add(Constants.MetricNames.Windows.ProcessMetrics.ReadBytesTotal, new List<MetricItem>());
                     }
 
-                    metricsMap["proc_read_bytes_total"].Add(readBytesMetricItem);
+                    metricsMap[Constants.MetricNames.Windows.ProcessMetrics.ReadBytesTotal].Add(readBytesMetricItem);
                 }
 
                 if (perfProcessInfo is { IOWriteBytesPerSec: > 0 })
@@ -294,12 +294,12 @@ FROM Win32_Process";
                         writeBytesMetricItem.Labels.TryAdd(label.Key, label.Value);
                     }
 
-                    if (!metricsMap.ContainsKey("proc_write_bytes_total"))
+                    if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ProcessMetrics.WriteBytesTotal))
                     {
-                        metricsMap.Add("proc_write_bytes_total", new List<MetricItem>());
+                        metricsMap.Add(Constants.MetricNames.Windows.ProcessMetrics.WriteBytesTotal, new List<MetricItem>());
                     }
 
-                    metricsMap["proc_write_bytes_total"].Add(writeBytesMetricItem);
+                    metricsMap[Constants.MetricNames.Windows.ProcessMetrics.WriteBytesTotal].Add(writeBytesMetricItem);
                 }
 
                 if (perfProcessInfo is { HandleCount: > 0 })
@@ -316,12 +316,12 @@ FROM Win32_Process";
                         openFileDescMetricItem.Labels.TryAdd(label.Key, label.Value);
                     }
 
-                    if (!metricsMap.ContainsKey("proc_open_filedesc"))
+                    if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ProcessMetrics.FilesCount))
                     {
-                        metricsMap.Add("proc_open_filedesc", new List<MetricItem>());
+                        metricsMap.Add(Constants.MetricNames.Windows.ProcessMetrics.FilesCount, new List<MetricItem>());
                     }
 
-                    metricsMap["proc_open_filedesc"].Add(openFileDescMetricItem);
+                    metricsMap[Constants.MetricNames.Windows.ProcessMetrics.FilesCount].Add(openFileDescMetricItem);
                 }
 
                 if (perfProcessInfo is { ElapsedTime: > 0 })
@@ -338,12 +338,12 @@ FROM Win32_Process";
                         uptimeMetricItem.Labels.TryAdd(label.Key, label.Value);
                     }
 
-                    if (!metricsMap.ContainsKey("proc_uptime"))
+                    if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ProcessMetrics.Uptime))
                     {
-                        metricsMap.Add("proc_uptime", new List<MetricItem>());
+                        metricsMap.Add(Constants.MetricNames.Windows.ProcessMetrics.Uptime, new List<MetricItem>());
                     }
 
-                    metricsMap["proc_uptime"].Add(uptimeMetricItem);
+                    metricsMap[Constants.MetricNames.Windows.ProcessMetrics.Uptime].Add(uptimeMetricItem);
                 }
             }
         }

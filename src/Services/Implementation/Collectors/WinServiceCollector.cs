@@ -129,12 +129,12 @@ FROM Win32_Service";
                     infoMetricItem.Labels.TryAdd(label.Key, label.Value);
                 }
 
-                if (!metricsMap.ContainsKey("windows_service_info"))
+                if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ServiceMetrics.Info))
                 {
-                    metricsMap.Add("windows_service_info", new List<MetricItem>());
+                    metricsMap.Add(Constants.MetricNames.Windows.ServiceMetrics.Info, new List<MetricItem>());
                 }
 
-                metricsMap["windows_service_info"].Add(infoMetricItem);
+                metricsMap[Constants.MetricNames.Windows.ServiceMetrics.Info].Add(infoMetricItem);
 
                 foreach (var state in _states)
                 {
@@ -154,12 +154,12 @@ FROM Win32_Service";
                         stateMetricItem.Labels.TryAdd(label.Key, label.Value);
                     }
 
-                    if (!metricsMap.ContainsKey("windows_service_state"))
+                    if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ServiceMetrics.State))
                     {
-                        metricsMap.Add("windows_service_state", new List<MetricItem>());
+                        metricsMap.Add(Constants.MetricNames.Windows.ServiceMetrics.State, new List<MetricItem>());
                     }
 
-                    metricsMap["windows_service_state"].Add(stateMetricItem);
+                    metricsMap[Constants.MetricNames.Windows.ServiceMetrics.State].Add(stateMetricItem);
                 }
 
                 foreach (var mode in _startModes)
@@ -181,12 +181,12 @@ FROM Win32_Service";
                         startModeMetricItem.Labels.TryAdd(label.Key, label.Value);
                     }
 
-                    if (!metricsMap.ContainsKey("windows_service_start_mode"))
+                    if (!metricsMap.ContainsKey(Constants.MetricNames.Windows.ServiceMetrics.StartMode))
                     {
-                        metricsMap.Add("windows_service_start_mode", new List<MetricItem>());
+                        metricsMap.Add(Constants.MetricNames.Windows.ServiceMetrics.StartMode, new List<MetricItem>());
                     }
 
-                    metricsMap["windows_service_start_mode"].Add(startModeMetricItem);
+                    metricsMap[Constants.MetricNames.Windows.ServiceMetrics.StartMode].Add(startModeMetricItem);
                 }
             }
         }
