@@ -73,13 +73,13 @@ public sealed class WmiConnection : IDisposable
         var result = new List<WmiObject>();
         foreach (var instance in wmiClass.Value.EnumerateArray())
         {
-            var properties = instance.EnumerateObject()
-                .Where(p => selectAll || selected.Contains(p.Name, StringComparer.OrdinalIgnoreCase))
-                .ToDictionary(p => p.Name, p => p.Value, StringComparer.OrdinalIgnoreCase);
-
             if (filter != null && !(Find(instance, filterProperty)?.Value is { ValueKind: JsonValueKind.String } value
                                     && filter.IsMatch(value.GetString()!)))
                 continue;
+
+            var properties = instance.EnumerateObject()
+                .Where(p => selectAll || selected.Contains(p.Name, StringComparer.OrdinalIgnoreCase))
+                .ToDictionary(p => p.Name, p => p.Value, StringComparer.OrdinalIgnoreCase);
 
             result.Add(new WmiObject(wmiClass.Name, properties));
         }
